@@ -2,7 +2,8 @@
  * The start. Does the loader's part (the plug-in on its own GameObject, as BepInEx loads it, with its
  * config file under BepInEx/config in the working folder) and the game's: its load, a run, then a
  * False Son body that fires the laser at a target, throws Lunar Stakes meanwhile, and dashes with
- * Step. Prints what the plug-in changed.
+ * Step, then quits by destroying the plug-in's GameObject. The features log what they did; this
+ * prints what a player would see.
  */
 using System;
 using System.IO;
@@ -13,7 +14,8 @@ using FalseTweaks;
 using RoR2;
 using UnityEngine;
 
-new GameObject("BepInEx_Manager").AddComponent<FalseTweaksPlugin>();
+var loader = new GameObject("BepInEx_Manager");
+loader.AddComponent<FalseTweaksPlugin>();
 Console.WriteLine("Config file: " + Path.Combine(Paths.ConfigPath, FalseTweaksPlugin.PluginGUID + ".cfg"));
 
 RoR2Application.Load();
@@ -23,11 +25,7 @@ Time.FixedStep();
 var prefab = BodyCatalog.allBodyPrefabs.First(p => p.name == "FalseSonBody");
 var skills = prefab.GetComponent<SkillLocator>();
 foreach (var def in skills.secondary.skillFamily.variants.Concat(skills.special.skillFamily.variants).Select(v => v.skillDef))
-{
-    Console.WriteLine($"{def.skillName}: cancels sprinting {def.cancelSprintingOnActivation}, cooldown {def.baseRechargeInterval} s"
-        + $" (from skill end {def.beginSkillCooldownOnSkillEnd}), keywords [{string.Join(", ", def.keywordTokens ?? new string[0])}]");
-    Console.WriteLine("  " + Language.GetString(def.skillDescriptionToken));
-}
+    Console.WriteLine($"{def.skillName}: {Language.GetString(def.skillDescriptionToken)}");
 
 var body = UnityEngine.Object.Instantiate(prefab).GetComponent<CharacterBody>();
 var target = new GameObject("Target").AddComponent<HealthComponent>();
@@ -51,3 +49,5 @@ EntityStateMachine.FindByCustomName(body.gameObject, "Body").SetNextState(new St
 for (int i = 0; i < 20; i++)
     Time.FixedStep();
 Console.WriteLine($"Step with the camera on {body.inputBank.aimDirection} and the keys on {body.inputBank.moveVector}: moved {body.transform.position - start}");
+
+UnityEngine.Object.Destroy(loader);

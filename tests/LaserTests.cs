@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using EntityStates;
 using EntityStates.FalseSon;
 using RoR2;
 using RoR2.UI;
@@ -162,6 +163,47 @@ namespace FalseTweaks.Tests
                 (b.radius, b.smartCollision, b.falloffModel, b.procCoefficient)));
             Assert.All(hits, h => Assert.Equal(0.45f, h.procCoefficient));
             Assert.All(effects, e => Assert.Equal(2f, e.scale));
+        }
+
+        [Fact]
+        public void DestroyingThePluginUndoesEveryChangeAndNoFeatureAnswersAnyMore()
+        {
+            Load();
+            var body = FireLaser(1);
+            var secondary = body.skillLocator.secondary;
+            var agile = new[] { secondary.skillFamily.variants[0].skillDef, body.skillLocator.special.skillFamily.variants[1].skillDef };
+            Assert.Equal((120f, "Weapon2"), (body.armor, secondary.skillDef.activationStateMachineName));
+
+            UnityEngine.Object.Destroy(plugin.gameObject);
+            foreach (var def in agile)
+                def.cancelSprintingOnActivation = true;
+            Assert.Equal("Weapon", secondary.skillDef.activationStateMachineName);
+            Assert.Same(Machine(body, "Weapon"), secondary.stateMachine);
+            body.RecalculateStats();
+            Assert.Equal(20f, body.armor);
+
+            var logged = Log.Length;
+            RoR2Application.Load();
+            new GameObject("Run").AddComponent<Run>();
+            var target = Target(1.4f, 60f);
+            bullets.Clear();
+            effects.Clear();
+            hits.Clear();
+            body = FireLaser(1);
+            Assert.Equal((20f, "Weapon"), (body.armor, body.skillLocator.secondary.skillDef.activationStateMachineName));
+            Assert.All(agile, def => Assert.True(def.cancelSprintingOnActivation));
+            Assert.Equal(18f, body.skillLocator.special.skillDef.baseRechargeInterval);
+            Assert.EndsWith("Proc coefficient: 0.45.", Language.GetString(LaserToken));
+            AssertGameValues();
+            Assert.Equal(100f, target.health);
+
+            Machine(body, "Weapon").SetNextState(new Idle());
+            body.inputBank.moveVector = new Vector3(1f, 0f, 0f);
+            Machine(body, "Body").SetNextState(new Step());
+            Steps(1);
+            Assert.Equal(0f, body.transform.position.x);
+            Assert.True(body.transform.position.z > 0f);
+            Assert.DoesNotContain("FalseTweaks.", Log.Substring(logged));
         }
 
         [Fact]
