@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EntityStates;
 using EntityStates.FalseSon;
 using RoR2;
 using RoR2.UI;
@@ -197,7 +196,6 @@ namespace FalseTweaks.Tests
             AssertGameValues();
             Assert.Equal(100f, target.health);
 
-            Machine(body, "Weapon").SetNextState(new Idle());
             body.inputBank.moveVector = new Vector3(1f, 0f, 0f);
             Machine(body, "Body").SetNextState(new Step());
             Steps(1);
