@@ -126,6 +126,10 @@ namespace FalseTweaks.Tests
 
             Set("LaserProc", "ProcCoefficient", 0.9f);
             Assert.Equal("Proc coefficient 0.9\nTri-Tip Dagger: 90% (12 to cap)", Tooltip(tooltip));
+
+            UnityEngine.Object.Destroy(plugin.gameObject);
+            Load("[LaserProc]\nProcCoefficient = 0.5\n");
+            Assert.Equal("Proc coefficient 0.5\nTri-Tip Dagger: 50% (20 to cap)", Tooltip(tooltip));
         }
 
         [Fact]

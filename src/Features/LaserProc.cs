@@ -144,7 +144,8 @@ namespace FalseTweaks.Features
 
         /// <summary>
         /// Unsubscribes first so a later load event cannot install hooks again. The list is then
-        /// cleared so a second call disposes nothing twice.
+        /// cleared so a second call disposes nothing twice, and so is the static rewrite cache, so
+        /// a later load doesn't get texts rewritten with these settings.
         /// </summary>
         private void OnDestroy()
         {
@@ -154,6 +155,7 @@ namespace FalseTweaks.Features
                 hook.Dispose();
             }
             hooks.Clear();
+            rewriteCache.Clear();
         }
 
         private void InstallHooks()
