@@ -4,14 +4,7 @@
  * its config section and its log-source suffix.
  */
 using System;
-using System.Reflection.Emit;
 using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using EntityStates;
-using MonoMod.RuntimeDetour;
-using RoR2;
-using UnityEngine;
 
 namespace FalseTweaks
 {

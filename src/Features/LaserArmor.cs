@@ -16,7 +16,6 @@ using BepInEx.Logging;
 using EntityStates;
 using MonoMod.RuntimeDetour;
 using RoR2;
-using UnityEngine;
 
 namespace FalseTweaks.Features
 {

@@ -16,11 +16,9 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using MonoMod.RuntimeDetour;
 

@@ -12,7 +12,6 @@ using RoR2.Skills;
 using System;
 using System.Linq;
 using BepInEx.Configuration;
-using UnityEngine;
 
 namespace FalseTweaks.Features
 {

@@ -12,12 +12,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
 using MonoMod.RuntimeDetour;
-using UnityEngine;
 
 namespace FalseTweaks.Features
 {
