@@ -109,7 +109,7 @@ namespace FalseTweaks.Features
             Logger.LogInfo("Ready. Watching: " + string.Join(", ", states.Select(t => t.Name)));
         }
 
-        private static void StateHook(Action<EntityStates.EntityState> orig, EntityStates.EntityState self)
+        private static void StateHook(Action<EntityState> orig, EntityState self)
         {
             // A counter instead of a bool lets nested hooked calls finish without clearing the
             // state early. The finally block restores the count even if orig throws.

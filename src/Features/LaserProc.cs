@@ -296,10 +296,10 @@ namespace FalseTweaks.Features
         /// </summary>
         private void FindDescriptionTokens()
         {
-            var body = RoR2.BodyCatalog.allBodyPrefabs.FirstOrDefault(
+            var body = BodyCatalog.allBodyPrefabs.FirstOrDefault(
                 p => p.name.StartsWith("FalseSon", StringComparison.OrdinalIgnoreCase)
                     && p.name.IndexOf("Boss", StringComparison.OrdinalIgnoreCase) < 0);
-            var locator = body ? body.GetComponent<RoR2.SkillLocator>() : null;
+            var locator = body ? body.GetComponent<SkillLocator>() : null;
             var family = locator && locator.special ? locator.special.skillFamily : null;
             if (!family)
             {
@@ -371,7 +371,7 @@ namespace FalseTweaks.Features
             // The methods are found by name and parameter shape rather than
             // by hardcoded signatures.
             var candidates = new List<MethodInfo>();
-            foreach (var type in new[] { typeof(RoR2.HealthComponent), typeof(RoR2.GlobalEventManager) })
+            foreach (var type in new[] { typeof(HealthComponent), typeof(GlobalEventManager) })
             {
                 foreach (var method in type.GetMethods(AnyInstance))
                 {
@@ -408,7 +408,7 @@ namespace FalseTweaks.Features
                 // two-parameter candidate gets GlobalHitHook.
                 if (method.GetParameters().Length == 1)
                 {
-                    hookName = method.DeclaringType == typeof(RoR2.HealthComponent)
+                    hookName = method.DeclaringType == typeof(HealthComponent)
                         ? nameof(HealthDamageHook) : null;
                 }
                 else
@@ -438,13 +438,13 @@ namespace FalseTweaks.Features
         /// <summary>
         /// The coefficient is set before orig, so orig and everything it calls see the new value.
         /// </summary>
-        private static void HealthDamageHook(Action<RoR2.HealthComponent, RoR2.DamageInfo> orig, RoR2.HealthComponent self, RoR2.DamageInfo damageInfo)
+        private static void HealthDamageHook(Action<HealthComponent, DamageInfo> orig, HealthComponent self, DamageInfo damageInfo)
         {
             ApplyProcToLaserDamage(damageInfo);
             orig(self, damageInfo);
         }
 
-        private static void GlobalHitHook(Action<RoR2.GlobalEventManager, RoR2.DamageInfo, GameObject> orig, RoR2.GlobalEventManager self, RoR2.DamageInfo damageInfo, GameObject victim)
+        private static void GlobalHitHook(Action<GlobalEventManager, DamageInfo, GameObject> orig, GlobalEventManager self, DamageInfo damageInfo, GameObject victim)
         {
             ApplyProcToLaserDamage(damageInfo);
             orig(self, damageInfo, victim);
@@ -453,7 +453,7 @@ namespace FalseTweaks.Features
         /// <summary>
         /// The depth check comes first, so damage dealt outside a laser state returns at once.
         /// </summary>
-        private static void ApplyProcToLaserDamage(RoR2.DamageInfo damageInfo)
+        private static void ApplyProcToLaserDamage(DamageInfo damageInfo)
         {
             if (laserDepth <= 0 || damageInfo == null)
             {
@@ -471,7 +471,7 @@ namespace FalseTweaks.Features
                 return;
             }
 
-            var body = attacker.GetComponent<RoR2.CharacterBody>();
+            var body = attacker.GetComponent<CharacterBody>();
             // The attacker's GameObject name must start with "FalseSon" and must not contain
             // "Boss", the same test FindDescriptionTokens applies to prefabs. Other attackers that
             // hit during the laser are left alone.

@@ -72,7 +72,7 @@ namespace FalseTweaks.Features
         /// <summary>
         /// Stays null until FindLaserTypes runs on load, and FixedUpdate treats null as not ready.
         /// </summary>
-        private HashSet<System.Type> laserTypes;
+        private HashSet<Type> laserTypes;
         /// <summary>
         /// One-shot flags, so each repeated problem is logged only once.
         /// </summary>
@@ -166,11 +166,11 @@ namespace FalseTweaks.Features
             // Any entity state in that namespace whose type name contains "Laser", in any case,
             // counts. TryFindLaser compares exact runtime types, so a subclass is included only if
             // it matches here itself.
-            laserTypes = new HashSet<System.Type>(
+            laserTypes = new HashSet<Type>(
                 typeof(EntityState).Assembly.GetTypes().Where(t =>
                     t.Namespace == "EntityStates.FalseSon"
                     && typeof(EntityState).IsAssignableFrom(t)
-                    && t.Name.IndexOf("Laser", System.StringComparison.OrdinalIgnoreCase) >= 0));
+                    && t.Name.IndexOf("Laser", StringComparison.OrdinalIgnoreCase) >= 0));
             Logger.LogInfo("Ready. Laser states: " + string.Join(", ", laserTypes.Select(t => t.Name)));
         }
 

@@ -34,11 +34,11 @@ namespace FalseTweaks.Features
         /// these methods without overriding it is skipped for that method, and a shared base method
         /// is never detoured.
         /// </summary>
-        private const System.Reflection.BindingFlags Declared =
-            System.Reflection.BindingFlags.Public |
-            System.Reflection.BindingFlags.NonPublic |
-            System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.DeclaredOnly;
+        private const BindingFlags Declared =
+            BindingFlags.Public |
+            BindingFlags.NonPublic |
+            BindingFlags.Instance |
+            BindingFlags.DeclaredOnly;
 
         /// <summary>
         /// Every detour installed, kept so OnDestroy can dispose them all.
@@ -186,7 +186,7 @@ namespace FalseTweaks.Features
             }
 
             MethodInfo stateTarget = typeof(WiderLaser).GetMethod(nameof(StateHook),
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                BindingFlags.NonPublic | BindingFlags.Static);
 
             foreach (Type state in states)
             {
@@ -205,7 +205,7 @@ namespace FalseTweaks.Features
             // Only the parameterless overload of Fire is hooked. If it is missing, the state hooks
             // stay in place, but no bullet is widened and no effect hooks are installed.
             MethodInfo fire = typeof(RoR2.BulletAttack).GetMethod("Fire",
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
+                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
                 null, Type.EmptyTypes, null);
             if (fire == null)
             {
@@ -214,7 +214,7 @@ namespace FalseTweaks.Features
             }
 
             hooks.Add(new Hook(fire, typeof(WiderLaser).GetMethod(nameof(BulletFireHook),
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
+                BindingFlags.NonPublic | BindingFlags.Static)));
 
             InstallEffectHooks();
             Logger.LogInfo("Ready. Watching: " + string.Join(", ", states.Select(t => t.Name)));
@@ -223,7 +223,7 @@ namespace FalseTweaks.Features
         private void InstallEffectHooks()
         {
             var methods = typeof(RoR2.EffectManager).GetMethods(
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                 .Where(x => x.Name == "SpawnEffect");
             foreach (MethodInfo method in methods)
             {
@@ -245,7 +245,7 @@ namespace FalseTweaks.Features
                 try
                 {
                     hooks.Add(new Hook(method, typeof(WiderLaser).GetMethod(hookName,
-                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
+                        BindingFlags.NonPublic | BindingFlags.Static)));
                 }
                 catch (Exception e)
                 {
