@@ -132,7 +132,7 @@ namespace FalseTweaks.Features
         {
             foreach (var t in stepTypes)
             {
-                var f = t.GetField("dashVector", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                var f = t.GetField("dashVector", AnyInstance);
                 if (f == null || f.FieldType != typeof(Vector3)) continue;
                 try { dashAccess[t] = BuildDashAccess(f, t); }
                 catch (Exception e) { warn("Couldn't access " + t.Name + ".dashVector: " + e.Message); }
@@ -239,8 +239,7 @@ namespace FalseTweaks.Features
             {
                 foreach (var name in StandardMethods)
                 {
-                    var m = t.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic
-                                            | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                    var m = t.GetMethod(name, AnyInstance, null, Type.EmptyTypes, null);
                     if (m != null && m.ReturnType == typeof(void) && m.DeclaringType.Namespace == "EntityStates.FalseSon")
                     {
                         Hook(m);

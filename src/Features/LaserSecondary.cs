@@ -387,7 +387,7 @@ namespace FalseTweaks.Features
                 if (!warnedNoExtraMachine)
                 {
                     warnedNoExtraMachine = true;
-                    Logger.LogWarning("Body has no 'Weapon2' state machine; can't redirect the secondary.");
+                    Logger.LogWarning("Body has no '" + ExtraMachine + "' state machine; can't redirect the secondary.");
                 }
                 return;
             }

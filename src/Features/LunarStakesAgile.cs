@@ -224,7 +224,7 @@ namespace FalseTweaks.Features
                 if (!warnedNoKeyword)
                 {
                     warnedNoKeyword = true;
-                    Logger.LogWarning("The game has no text for KEYWORD_AGILE; skipping the keyword box.");
+                    Logger.LogWarning("The game has no text for " + AgileKeywordToken + "; skipping the keyword box.");
                 }
                 return;
             }
