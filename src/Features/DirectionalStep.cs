@@ -209,13 +209,13 @@ namespace FalseTweaks.Features
             // Must run after stepTypes is filled, since it only looks at those types.
             FindDashFields(msg => Logger.LogWarning(msg));
 
-            var hook = typeof(DirectionalStep).GetMethod(nameof(StepHook),
+            var stepHook = typeof(DirectionalStep).GetMethod(nameof(StepHook),
                 BindingFlags.Static | BindingFlags.NonPublic);
             // Stops the same method from being hooked twice when both loops below find it.
             var hooked = new HashSet<MethodBase>();
             var hookedNames = new List<string>();
 
-            void Hook(MethodInfo m)
+            void TryHook(MethodInfo m)
             {
                 // Only non-abstract, non-generic instance methods fit StepHook's (orig, self)
                 // signature.
@@ -223,7 +223,7 @@ namespace FalseTweaks.Features
                 if (!hooked.Add(m)) return;
                 try
                 {
-                    hooks.Add(new Hook(m, hook));
+                    hooks.Add(new Hook(m, stepHook));
                     hookedNames.Add(m.DeclaringType.Name + "." + m.Name);
                 }
                 catch (Exception e)
@@ -242,7 +242,7 @@ namespace FalseTweaks.Features
                     var m = t.GetMethod(name, AnyInstance, null, Type.EmptyTypes, null);
                     if (m != null && m.ReturnType == typeof(void) && m.DeclaringType.Namespace == "EntityStates.FalseSon")
                     {
-                        Hook(m);
+                        TryHook(m);
                     }
                 }
                 foreach (var m in t.GetMethods(Declared))
@@ -251,7 +251,7 @@ namespace FalseTweaks.Features
                     if (m.IsSpecialName) continue;
                     if (m.ReturnType != typeof(void)) continue;
                     if (m.GetParameters().Length != 0) continue;
-                    Hook(m);
+                    TryHook(m);
                 }
             }
 
@@ -295,12 +295,12 @@ namespace FalseTweaks.Features
             RunWithAim(bank, lockedDir.value, orig, self);
 
             // Keep dashVector on the locked direction at its own speed.
-            var fixedDash = ForceDashVector(self, lockedDir.value);
+            var previousDash = ForceDashVector(self, lockedDir.value);
             // Logs only the first rewrite per state instance, and only with verbose logging on.
-            if (fixedDash != null && verbose.Value && !lockedDir.fixLogged)
+            if (previousDash != null && verbose.Value && !lockedDir.fixLogged)
             {
                 lockedDir.fixLogged = true;
-                log.LogInfo($"Set dashVector: {fixedDash.Value} -> {lockedDir.value * fixedDash.Value.magnitude}");
+                log.LogInfo($"Set dashVector: {previousDash.Value} -> {lockedDir.value * previousDash.Value.magnitude}");
             }
         }
 

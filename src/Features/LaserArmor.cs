@@ -277,11 +277,11 @@ namespace FalseTweaks.Features
 
                 // Example: if RecalculateStats left armor at 20 and ArmorBonus is 100, the body
                 // ends with 120.
-                float a = getArmor(body);
-                setArmor(body, a + amount);
+                float armor = getArmor(body);
+                setArmor(body, armor + amount);
 
                 if (verbose.Value)
-                    log.LogInfo($"Armor {a} -> {a + amount}");
+                    log.LogInfo($"Armor {armor} -> {armor + amount}");
             }
         }
     }

@@ -176,12 +176,12 @@ namespace FalseTweaks.Features
         {
             // For example, "Gain Lunar Ruin. Throw stakes" becomes "Gain Lunar Ruin. " followed by
             // the styled Agile prefix and then "Throw stakes".
-            int afterLunarRuin = EndOfKeyword(description, "Lunar Ruin");
-            if (afterLunarRuin < 0)
-                afterLunarRuin = EndOfKeyword(description, "Growth");
-            if (afterLunarRuin < 0)
+            int afterKeyword = EndOfKeyword(description, "Lunar Ruin");
+            if (afterKeyword < 0)
+                afterKeyword = EndOfKeyword(description, "Growth");
+            if (afterKeyword < 0)
                 return AgilePrefix + description;
-            return description.Insert(afterLunarRuin, AgilePrefix);
+            return description.Insert(afterKeyword, AgilePrefix);
         }
 
         // Keywords can carry RoR2 style tags, so the sentence's period may sit
