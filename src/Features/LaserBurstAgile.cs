@@ -9,7 +9,6 @@
 using System;
 using System.Linq;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
@@ -35,7 +34,6 @@ namespace FalseTweaks.Features
         private static ConfigEntry<string> targetSkillName;
         private static ConfigEntry<bool> showKeyword;
         private static ConfigEntry<bool> editDescription;
-        private static ManualLogSource log;
 
         /// <summary>
         /// Once set, Apply skips FindTarget on later calls.
@@ -50,7 +48,6 @@ namespace FalseTweaks.Features
 
         protected override void Setup()
         {
-            log = Logger;
             modEnabled = Config.Bind("General", "Enabled", true, "Give Laser Burst the Agile trait (usable while sprinting).");
             targetSkillName = Config.Bind("Advanced", "TargetSkillName", "LaserBurst", "The skillName of the skill to change. The log lists False Son's special skills on startup.");
             showKeyword = Config.Bind("Visuals", "ShowAgileKeyword", true, "Add the game's Agile keyword box to the skill's tooltip.");

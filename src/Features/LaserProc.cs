@@ -696,8 +696,7 @@ namespace FalseTweaks.Features
             // Every occurrence of TextToFind is replaced, not only the first.
             string result = text.Replace(find, replacement);
 
-            if (rescaleItemChances.Value && !ReferenceEquals(result, text)
-                && result != text)
+            if (rescaleItemChances.Value && result != text)
             {
                 // The old coefficient is the text that was replaced.
                 if (float.TryParse(find, NumberStyles.Float,
